@@ -47,7 +47,7 @@ public static class DataAggregator
                     {
                         var row = enumerator.Current;
                         groupsHasAnyRows = true;
-                        var key = DataKeys.Build(row, groupIndexes, rowOrdinalFallback: false);
+                        var key = DataKeys.Build(row, groupIndexes, ignoreCase: false);
 
                         if (!groups.TryGetValue(key, out var state))
                         {

@@ -67,7 +67,7 @@ public static class DataFieldTransforms
             case DataFieldTransform.Round:
                 {
                     // Values that cannot be read as a decimal yield null rather than throwing.
-                    if (DataValues.Coerce(value, DataFieldType.Decimal) is not decimal number)
+                    if (DataValues.Coerce(value, DataFieldType.Number) is not decimal number)
                     {
                         return null;
                     }
