@@ -130,8 +130,9 @@ public static class DataValues
                 return number;
             case double or float:
                 var real = Convert.ToDouble(value, CultureInfo.InvariantCulture);
-                // NaN, the infinities and values past the range of a decimal can't be held by one.
-                return double.IsFinite(real) && Math.Abs(real) < (double)decimal.MaxValue ? (decimal)real : null;
+                // NaN, the infinities and values past the range of a decimal can't be held by one;
+                // NaN fails every comparison.
+                return Math.Abs(real) < (double)decimal.MaxValue ? (decimal)real : null;
             case string text:
                 return decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
         }
