@@ -10,6 +10,9 @@ public sealed class DataAccumulator
     private readonly DataAggregate _function;
     private readonly DataPartialAggregate _state = new();
 
+    /// <summary>
+    /// An accumulator of the given aggregate, holding no value yet.
+    /// </summary>
     public DataAccumulator(DataAggregate function)
     {
         _function = function;
