@@ -102,25 +102,13 @@ public static class DataValues
     private static bool IsNumber(object value)
         => value is byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal;
 
+    // A number or text counts only when it is whole and within the range of a long, so 2.5 and
+    // "2.5" give null.
     private static object ToInteger(object value)
-    {
-        switch (value)
-        {
-            case long integer:
-                return integer;
-            case ulong unsigned:
-                return unsigned <= long.MaxValue ? (long)unsigned : null;
-            case byte or sbyte or short or ushort or int or uint:
-                return Convert.ToInt64(value, CultureInfo.InvariantCulture);
-        }
-
-        // A decimal, double, float or text counts only when it is whole and within the range of a
-        // long, so 2.5 and "2.5" give null.
-        return ToNumber(value) is decimal number && decimal.Truncate(number) == number
+        => ToNumber(value) is decimal number && decimal.Truncate(number) == number
             && number >= long.MinValue && number <= long.MaxValue
                 ? (long)number
                 : null;
-    }
 
     private static object ToNumber(object value)
     {
