@@ -28,29 +28,21 @@ public static class DataValues
     /// a <see cref="DateTime"/> or text; null when it can't be read as one, so "abc" as an integer
     /// is null.
     /// </summary>
-    public static object Coerce(object value, DataFieldType type)
+    public static object Coerce(object value, DataFieldType type) => type switch
     {
-        if (value is null)
+        DataFieldType.Text => ToText(value),
+        DataFieldType.Integer => ToInteger(value),
+        DataFieldType.Number => ToNumber(value),
+        DataFieldType.Boolean => value switch
         {
-            return null;
-        }
-
-        return type switch
-        {
-            DataFieldType.Text => ToText(value),
-            DataFieldType.Integer => ToInteger(value),
-            DataFieldType.Number => ToNumber(value),
-            DataFieldType.Boolean => value switch
-            {
-                bool boolean => boolean,
-                string text when bool.TryParse(text, out var boolean) => boolean,
-                _ => null,
-            },
-            DataFieldType.Date => ToDateTime(value) is DateTime date ? date.Date : null,
-            DataFieldType.DateTime => ToDateTime(value),
+            bool boolean => boolean,
+            string text when bool.TryParse(text, out var boolean) => boolean,
             _ => null,
-        };
-    }
+        },
+        DataFieldType.Date => ToDateTime(value) is DateTime date ? date.Date : null,
+        DataFieldType.DateTime => ToDateTime(value),
+        _ => null,
+    };
 
     /// <summary>
     /// Whether the values of the type are numbers.

@@ -71,7 +71,5 @@ public static class DataFileValues
     /// The value as the text of a cell: a date of a date field without its time of day.
     /// </summary>
     public static string ToText(object value, DataFieldType type)
-        => type == DataFieldType.Date && value is DateTime date
-            ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
-            : DataValues.ToText(value);
+        => DataValues.ToText(type == DataFieldType.Date && value is DateTime date ? date.Date : value);
 }
