@@ -24,6 +24,7 @@ public static class DataAggregator
 
         var source = rows;
         DataRowBuffer buffer = null;
+        DataRowBuffer nextBuffer = null;
 
         try
         {
@@ -37,7 +38,7 @@ public static class DataAggregator
                 var groups = new Dictionary<string, Group>(StringComparer.Ordinal);
                 var orderedGroups = new List<Group>();
                 var memory = 0L;
-                DataRowBuffer nextBuffer = null;
+                nextBuffer = null;
                 var enumerator = source.WithCancellation(cancellationToken).GetAsyncEnumerator();
                 Exception enumerationException = null;
 
@@ -131,7 +132,10 @@ public static class DataAggregator
         }
         finally
         {
+            // The pass's own buffer is released too when the pass stops or fails before it
+            // becomes the next source; disposing it twice is harmless.
             buffer?.Dispose();
+            nextBuffer?.Dispose();
         }
     }
 

@@ -26,6 +26,7 @@ public static class DataDistinct
 
         var source = rows;
         DataRowBuffer held = null;
+        DataRowBuffer duplicates = null;
 
         try
         {
@@ -33,7 +34,7 @@ public static class DataDistinct
             {
                 var seen = new HashSet<string>(StringComparer.Ordinal);
                 var memory = 0L;
-                DataRowBuffer duplicates = null;
+                duplicates = null;
 
                 // Each pass starts with an empty key set and memory count, so later passes are
                 // bounded by the same limit.
@@ -89,9 +90,10 @@ public static class DataDistinct
         }
         finally
         {
-            // Also runs when the consumer stops enumerating early, releasing whichever buffer is
-            // still held.
+            // Also runs when the consumer stops enumerating early or the pass fails, releasing the
+            // buffer still held and the one the current pass fills.
             held?.Dispose();
+            duplicates?.Dispose();
         }
     }
 }

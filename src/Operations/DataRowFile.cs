@@ -67,7 +67,13 @@ namespace OrchardCore.DataSources.Operations
 
         public void Dispose()
         {
-            _writer.Dispose();
+            // A merged run is disposed again by the sort's finally block; the writer only flushes
+            // the stream, which fails once the stream is closed.
+            if (_stream.CanWrite)
+            {
+                _writer.Dispose();
+            }
+
             _stream.Dispose();
         }
 

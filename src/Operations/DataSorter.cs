@@ -40,6 +40,7 @@ public static class DataSorter
         ArgumentNullException.ThrowIfNull(options);
 
         var runs = new List<DataRowFile>();
+        var merged = new List<DataRowFile>();
         try
         {
             var current = new List<object?[]>();
@@ -75,7 +76,7 @@ public static class DataSorter
             // sources.
             while (runs.Count + 1 > MaxRunsPerMerge)
             {
-                var merged = new List<DataRowFile>();
+                merged = new List<DataRowFile>();
                 for (var index = 0; index < runs.Count; index += MaxRunsPerMerge)
                 {
                     var batch = runs.GetRange(index, Math.Min(MaxRunsPerMerge, runs.Count - index));
@@ -88,6 +89,7 @@ public static class DataSorter
                     }
 
                     var output = DataRowFile.Create(options.TemporaryDirectory);
+                    merged.Add(output);
                     foreach (var row in Merge(batch.Select(run => run.Read()).ToList(), comparer, cancellationToken))
                     {
                         output.Write(row);
@@ -99,8 +101,6 @@ public static class DataSorter
                     {
                         run.Dispose();
                     }
-
-                    merged.Add(output);
                 }
 
                 runs = merged;
@@ -114,9 +114,9 @@ public static class DataSorter
         }
         finally
         {
-            // Runs here are disposed on completion, exception, or early abandonment of the
-            // enumeration.
-            foreach (var run in runs)
+            // Runs here, and the files of a merge round still in progress, are disposed on
+            // completion, exception, or early abandonment of the enumeration.
+            foreach (var run in runs.Union(merged))
             {
                 run.Dispose();
             }

@@ -61,5 +61,24 @@ public sealed class DataAggregatorTests : IDisposable
         Assert.Equal([3L, 8m, 8m / 3, 1L, 5L], Assert.Single(merged));
     }
 
+    [Fact]
+    public async Task StoppingOrFailingDuringASpillingPassReleasesTheSpillFile()
+    {
+        // With a one-byte limit, the first group opens the buffer and the next keys spill to a file.
+        object[][] rows = [["a", 1L], ["b", 2L], ["c", 3L], ["d", 4L]];
+        var failing = rows.Select(row => row[0] is "d" ? throw new IOException("The source failed.") : row).ToAsyncEnumerable();
+
+        var stopped = DataAggregator.AggregateAsync(rows.ToAsyncEnumerable(), [0], _measures, _folder.Options(1)).GetAsyncEnumerator();
+        Assert.True(await stopped.MoveNextAsync());
+        await stopped.DisposeAsync();
+        var failed = DataAggregator.AggregateAsync(failing, [0], _measures, _folder.Options(1)).GetAsyncEnumerator();
+        await Assert.ThrowsAsync<IOException>(async () => await failed.MoveNextAsync());
+
+        Assert.True(_folder.HasSpilled);
+        Assert.Empty(Directory.GetFiles(_folder.Path));
+        GC.KeepAlive(stopped);
+        GC.KeepAlive(failed);
+    }
+
     public void Dispose() => _folder.Dispose();
 }

@@ -22,5 +22,21 @@ public sealed class DataDistinctTests : IDisposable
         Assert.Equal(Enumerable.Range(0, keys), distinct.Select(row => (int)row[1]).Order());
     }
 
+    [Fact]
+    public async Task FailingDuringASpillingPassReleasesTheSpillFile()
+    {
+        // With a one-byte limit, the first key opens the buffer and the next keys spill to a file.
+        object[][] rows = [["a"], ["b"], ["c"], ["d"]];
+        var failing = rows.Select(row => row[0] is "d" ? throw new IOException("The source failed.") : row).ToAsyncEnumerable();
+
+        var distinct = DataDistinct.DistinctAsync(failing, [0], false, _folder.Options(1)).GetAsyncEnumerator();
+        Assert.True(await distinct.MoveNextAsync());
+        await Assert.ThrowsAsync<IOException>(async () => await distinct.MoveNextAsync());
+
+        Assert.True(_folder.HasSpilled);
+        Assert.Empty(Directory.GetFiles(_folder.Path));
+        GC.KeepAlive(distinct);
+    }
+
     public void Dispose() => _folder.Dispose();
 }
