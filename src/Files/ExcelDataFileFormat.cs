@@ -7,7 +7,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Extensions.Localization;
-using OrchardCore.DataSources;
 using OrchardCore.Localization;
 
 namespace OrchardCore.DataSources.Files;
@@ -205,7 +204,7 @@ public sealed class ExcelDataFileFormat : IDataWorkbookFormat
             // skipped rather than taken as the header.
             if (header == null && options.HasHeaderRow)
             {
-                header = values.Select(value => value == null ? null : OrchardCore.DataSources.DataValues.ToText(value)).ToList();
+                header = values.Select(value => value == null ? null : DataValues.ToText(value)).ToList();
                 continue;
             }
 
@@ -262,8 +261,8 @@ public sealed class ExcelDataFileFormat : IDataWorkbookFormat
                 values[i] = row[i] switch
                 {
                     null => null,
-                    ExcelDate date => OrchardCore.DataSources.DataValues.Coerce(date.Value, fields[i].Type),
-                    var value => OrchardCore.DataSources.DataValues.Coerce(value, fields[i].Type),
+                    ExcelDate date => DataValues.Coerce(date.Value, fields[i].Type),
+                    var value => DataValues.Coerce(value, fields[i].Type),
                 };
             }
 
@@ -822,22 +821,22 @@ public sealed class ExcelDataFileFormat : IDataWorkbookFormat
         {
             // Numbers, booleans and dates are written as values; dates as serial numbers
             // with a date style.
-            case DataFieldType.Integer when OrchardCore.DataSources.DataValues.Coerce(value, type) is long integer:
+            case DataFieldType.Integer when DataValues.Coerce(value, type) is long integer:
                 return WriteValueCellAsync(writer, IntegerStyle, null, integer.ToString(CultureInfo.InvariantCulture));
 
-            case DataFieldType.Number when OrchardCore.DataSources.DataValues.Coerce(value, type) is decimal number:
+            case DataFieldType.Number when DataValues.Coerce(value, type) is decimal number:
                 return WriteValueCellAsync(writer, null, null, number.ToString(CultureInfo.InvariantCulture));
 
-            case DataFieldType.Boolean when OrchardCore.DataSources.DataValues.Coerce(value, type) is bool boolean:
+            case DataFieldType.Boolean when DataValues.Coerce(value, type) is bool boolean:
                 return WriteValueCellAsync(writer, null, "b", boolean ? "1" : "0");
 
-            case DataFieldType.Date when OrchardCore.DataSources.DataValues.Coerce(value, type) is DateTime date:
+            case DataFieldType.Date when DataValues.Coerce(value, type) is DateTime date:
                 // A date is stored as its OLE Automation serial, so 2024-01-01 is written as
                 // 45292; "R" keeps the fraction of a date and time exact on the way back through
                 // FromOADate.
                 return WriteValueCellAsync(writer, DateStyle, null, date.ToOADate().ToString("R", CultureInfo.InvariantCulture));
 
-            case DataFieldType.DateTime when OrchardCore.DataSources.DataValues.Coerce(value, type) is DateTime dateTime:
+            case DataFieldType.DateTime when DataValues.Coerce(value, type) is DateTime dateTime:
                 return WriteValueCellAsync(writer, DateTimeStyle, null, dateTime.ToOADate().ToString("R", CultureInfo.InvariantCulture));
         }
 
