@@ -25,7 +25,7 @@ public sealed class DataAccumulator
     /// <returns>By how many bytes the values held grew, which may be 0 or negative.</returns>
     public long Add(object value)
     {
-        var before = DataRowSize.Estimate((object)_state);
+        var before = DataRowSize.Estimate(_state);
 
         if (value is DataPartialAggregate partial)
         {
@@ -58,7 +58,7 @@ public sealed class DataAccumulator
             }
         }
 
-        return DataRowSize.Estimate((object)_state) - before;
+        return DataRowSize.Estimate(_state) - before;
     }
 
     /// <summary>

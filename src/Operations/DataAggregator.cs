@@ -110,10 +110,7 @@ public static class DataAggregator
 
                 foreach (var group in orderedGroups)
                 {
-                    var output = new List<object>();
-                    output.AddRange(group.Values);
-                    output.AddRange(group.Accumulators.Select(accumulator => accumulator.Result()));
-                    yield return output.ToArray();
+                    yield return [.. group.Values, .. group.Accumulators.Select(accumulator => accumulator.Result())];
                 }
 
                 // The previous pass's buffer is disposed only after its rows have been fully read

@@ -91,7 +91,7 @@ public static class DataFieldTransforms
             DataFieldTransform.Month => new DateTime(instant.Year, instant.Month, 1, 0, 0, 0, instant.Kind),
             DataFieldTransform.Week => instant.Date.AddDays(-(((int)instant.DayOfWeek + 6) % 7)),
             DataFieldTransform.Day => instant.Date,
-            DataFieldTransform.DayOfWeek => (int)instant.DayOfWeek == 0 ? 7L : (long)(int)instant.DayOfWeek,
+            DataFieldTransform.DayOfWeek => instant.DayOfWeek == DayOfWeek.Sunday ? 7L : (long)instant.DayOfWeek,
             DataFieldTransform.Hour => new DateTime(
                 instant.Year, instant.Month, instant.Day, instant.Hour, 0, 0, instant.Kind),
             DataFieldTransform.MonthOfYear => (long)instant.Month,

@@ -330,7 +330,7 @@ public static class DataJoin
         {
             yield return
             [
-                DataKeys.HasEmptyKey(row, keys) ? null! : DataKeys.Build(row, keys, ignoreCase),
+                DataKeys.HasEmptyKey(row, keys) ? null : DataKeys.Build(row, keys, ignoreCase),
                 number++,
                 .. row,
             ];
@@ -342,13 +342,13 @@ public static class DataJoin
     private static object[] Untag(object[]? taggedLeft, object[]? taggedRight, Shape shape)
     {
         var values = shape.Combine(
-            taggedLeft is null ? null : [.. taggedLeft[2..]],
-            taggedRight is null ? null : [.. taggedRight[2..]]
+            taggedLeft?[2..],
+            taggedRight?[2..]
         );
 
         // An unmatched side's ordinal is MaxValue or -1, so an outer row never comes out in the
         // middle of the left's own rows.
-        return [.. new object[] { taggedLeft is null ? long.MaxValue : (long)taggedLeft[1], taggedRight is null ? -1L : (long)taggedRight[1] }, .. values];
+        return [taggedLeft is null ? long.MaxValue : (long)taggedLeft[1], taggedRight is null ? -1L : (long)taggedRight[1], .. values];
     }
 
     // What both joins have to agree on to land the same row: how wide each side is, which of

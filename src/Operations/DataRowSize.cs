@@ -30,7 +30,7 @@ namespace OrchardCore.DataSources.Operations
         public static long Estimate(object value) => value switch
         {
             null => 0,
-            string text => ObjectHeader + (long)2 * text.Length,
+            string text => ObjectHeader + 2L * text.Length,
             decimal or Guid or DateTimeOffset => 40,
             DataPartialAggregate aggregate => 56 + Estimate(aggregate.Sum) + Estimate(aggregate.Min) + Estimate(aggregate.Max),
             _ => 32,
