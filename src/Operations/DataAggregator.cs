@@ -30,7 +30,7 @@ public static class DataAggregator
         {
             // This is declared outside the pass loop, so a global aggregate adds its empty-input
             // row only when no pass ever saw a row.
-            var groupsHasAnyRows = false;
+            var sawAnyRow = false;
 
             while (true)
             {
@@ -47,7 +47,7 @@ public static class DataAggregator
                     while (await enumerator.MoveNextAsync())
                     {
                         var row = enumerator.Current;
-                        groupsHasAnyRows = true;
+                        sawAnyRow = true;
                         var key = DataKeys.Build(row, groupIndexes, ignoreCase: false);
 
                         if (!groups.TryGetValue(key, out var state))
@@ -103,7 +103,7 @@ public static class DataAggregator
                 }
 
                 // A global aggregation still emits one row for empty input; grouped empty input emits no rows.
-                if (!groupsHasAnyRows && groupIndexes.Count == 0)
+                if (!sawAnyRow && groupIndexes.Count == 0)
                 {
                     orderedGroups.Add(new Group([], measures.Select(measure => new DataAccumulator(measure.Function)).ToArray()));
                 }

@@ -25,8 +25,8 @@ public static class DataDistinct
         ArgumentNullException.ThrowIfNull(options);
 
         var source = rows;
-        DataRowBuffer held = null;
-        DataRowBuffer duplicates = null;
+        DataRowBuffer buffer = null;
+        DataRowBuffer nextBuffer = null;
 
         try
         {
@@ -34,7 +34,7 @@ public static class DataDistinct
             {
                 var seen = new HashSet<string>(StringComparer.Ordinal);
                 var memory = 0L;
-                duplicates = null;
+                nextBuffer = null;
 
                 // Each pass starts with an empty key set and memory count, so later passes are
                 // bounded by the same limit.
@@ -48,7 +48,7 @@ public static class DataDistinct
                         continue;
                     }
 
-                    if (duplicates == null)
+                    if (nextBuffer == null)
                     {
                         seen.Add(key);
                         // Keys are counted at two bytes per character plus the fixed overhead; a
@@ -61,7 +61,7 @@ public static class DataDistinct
                         {
                             // From here on, rows with keys not seen yet are
                             // buffered for the next pass.
-                            duplicates = new DataRowBuffer(options);
+                            nextBuffer = new DataRowBuffer(options);
                         }
 
                         yield return row;
@@ -70,30 +70,30 @@ public static class DataDistinct
                     {
                         // Spilled keys are not added to the set, so repeats among them are removed
                         // in the next pass.
-                        duplicates.Add(row);
+                        nextBuffer.Add(row);
                     }
                 }
 
                 // The previous buffer is released only after its pass has been fully read, since
                 // that pass's source reads from it.
-                held?.Dispose();
-                held = duplicates;
+                buffer?.Dispose();
+                buffer = nextBuffer;
 
-                if (duplicates == null)
+                if (nextBuffer == null)
                 {
                     break;
                 }
 
                 // The next pass deduplicates the rows held in the spill buffer.
-                source = DataAsyncRows.From(duplicates.Read(), cancellationToken);
+                source = DataAsyncRows.From(nextBuffer.Read(), cancellationToken);
             }
         }
         finally
         {
             // Also runs when the consumer stops enumerating early or the pass fails, releasing the
             // buffer still held and the one the current pass fills.
-            held?.Dispose();
-            duplicates?.Dispose();
+            buffer?.Dispose();
+            nextBuffer?.Dispose();
         }
     }
 }

@@ -144,11 +144,11 @@ public static class DataJoin
         {
             // Unmatched right rows come after all left-driven output, in right arrival order. This
             // is the same place the merge join's MaxValue ordinal puts them.
-            for (var indexToShow = 0; indexToShow < right.Count; indexToShow++)
+            for (var rightIndex = 0; rightIndex < right.Count; rightIndex++)
             {
-                if (!matched[indexToShow])
+                if (!matched[rightIndex])
                 {
-                    yield return shape.Combine(null, right[indexToShow]);
+                    yield return shape.Combine(null, right[rightIndex]);
                 }
             }
         }
@@ -325,13 +325,13 @@ public static class DataJoin
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // The ordinal is a long so that it can order spilled inputs larger than int.MaxValue rows.
-        var number = 0L;
+        var ordinal = 0L;
         await foreach (var row in rows.WithCancellation(cancellationToken))
         {
             yield return
             [
                 DataKeys.HasEmptyKey(row, keys) ? null : DataKeys.Build(row, keys, ignoreCase),
-                number++,
+                ordinal++,
                 .. row,
             ];
         }
