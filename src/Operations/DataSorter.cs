@@ -72,8 +72,8 @@ public static class DataSorter
             }
 
             // Reduces file runs in groups of 64 until they and the in-memory run fit one final
-            // merge; 130 runs become 2 plus 2 leftover singles, so the final merge takes 5
-            // sources.
+            // merge; 129 runs become 2 merged files plus 1 leftover single, so the final merge
+            // takes 4 sources.
             while (runs.Count + 1 > MaxRunsPerMerge)
             {
                 merged = new List<DataRowFile>();
